@@ -249,14 +249,15 @@ public class NotificationManager : INotificationManager {
     }
 
     /// <summary>
-    /// Dictionary.Remove returns false rather than throwing for an unknown id, and waiters listed
-    /// in _sessionWaiting are not released.
+    /// Dictionary.Remove returns false rather than throwing for an unknown id; waiters listed in
+    /// _sessionWaiting are released.
     /// </summary>
     public void endSession(int sessionId) {
         try {
             _observers.Remove(sessionId);
             _sessions.Remove(sessionId);
             _onErrorHandlers.Remove(sessionId);
+            releaseWaiting(sessionId);
         } catch (Exception) {
             // nothing to do .. just means that the session we wanted to clear was not there...
         }
