@@ -98,13 +98,14 @@ public class NotificationManagerTests {
         INotification request = null;
         var requested = new ManualResetEventSlim();
         stop.addObserver("NC_SESSION_TERMINATE_REQUEST", n => { request = n; requested.Set(); });
-        var stopped = worker(stop, n => false, go = new ManualResetEventSlim());
+        var release = new ManualResetEventSlim();
+        var stopped = worker(stop, n => false, release);
         stop.postOnError(new Notification());
         Assert.True(requested.Wait(Timeout));
         Assert.Equal("worker", request.info["thread_name"]);
         Assert.Throws<ArgumentException>(() => stop.registerOnErrorHandler(2, n => true));
         stopped.Resume();
-        go.Set();
+        release.Set();
         Assert.True(stopped.Join(Timeout));
     }
 
