@@ -39,6 +39,8 @@ public class NotificationManager : INotificationManager {
     Dictionary<int, List<ManualResetEventSlim>> _sessionWaiting = new Dictionary<int, List<ManualResetEventSlim>>();
     Dictionary<int, Thread> _sessions = new Dictionary<int, Thread>();
     Dictionary<int, Func<INotification,bool>> _onErrorHandlers = new Dictionary<int, Func<INotification,bool>>();
+    // Guards the dictionaries and lists above, which callers reach from many threads.
+    object _lock = new object();
 
     /// <summary>
     /// Session 0 must exist before addObserver(topic, ...) indexes it, since that overload never
@@ -53,15 +55,20 @@ public class NotificationManager : INotificationManager {
     /// whether or not it was posted.
     /// </summary>
     public void waitFor(string topic, int timeoutInMilliseconds = -1) {
-        if (!_topicsWaiting.TryGetValue(topic, out var waitList)) {
-            waitList = new List<ManualResetEventSlim>();
-            _topicsWaiting[topic] = waitList;
-        }
+        List<ManualResetEventSlim> waitList;
         var e = new ManualResetEventSlim(false);
-        waitList.Add(e);
+        lock (_lock) {
+            if (!_topicsWaiting.TryGetValue(topic, out waitList)) {
+                waitList = new List<ManualResetEventSlim>();
+                _topicsWaiting[topic] = waitList;
+            }
+            waitList.Add(e);
+        }
 
         // A timeout of -1 blocks until the topic is posted.
         e.Wait(timeoutInMilliseconds);
+        // A timed-out event would otherwise stay listed until the next post.
+        lock (_lock) waitList.Remove(e);
     }
 
     /// <summary>
@@ -69,19 +76,28 @@ public class NotificationManager : INotificationManager {
     /// releaseWaiting for the session wakes it.
     /// </summary>
     public void waitFor(int session, string topic, int timeoutInMilliseconds = -1) {
-        if (!_topicsWaiting.TryGetValue(topic, out List<ManualResetEventSlim> waitList)) {
-            waitList = new List<ManualResetEventSlim>();
-            _topicsWaiting[topic] = waitList;
-        }
-        if (!_sessionWaiting.TryGetValue(session, out List<ManualResetEventSlim> sessionWaitList)) {
-            sessionWaitList = new List<ManualResetEventSlim>();
-            _sessionWaiting[session] = sessionWaitList;
-        }
+        List<ManualResetEventSlim> waitList, sessionWaitList;
         var e = new ManualResetEventSlim(false);
-        waitList.Add(e);
-        sessionWaitList.Add(e);
+        lock (_lock) {
+            if (!_topicsWaiting.TryGetValue(topic, out waitList)) {
+                waitList = new List<ManualResetEventSlim>();
+                _topicsWaiting[topic] = waitList;
+            }
+            if (!_sessionWaiting.TryGetValue(session, out sessionWaitList)) {
+                sessionWaitList = new List<ManualResetEventSlim>();
+                _sessionWaiting[session] = sessionWaitList;
+            }
+            waitList.Add(e);
+            sessionWaitList.Add(e);
+        }
 
         e.Wait(timeoutInMilliseconds);
+        // Released or timed out, the event leaves both lists, so a long session does not collect
+        // them.
+        lock (_lock) {
+            waitList.Remove(e);
+            sessionWaitList.Remove(e);
+        }
     }
     /// <summary>
     /// Setting every event and then dropping the list means each wait is released by one post only;
@@ -108,15 +124,17 @@ public class NotificationManager : INotificationManager {
 
     public void registerOnErrorHandler(int session, Func<INotification,bool> func) {
         // Dictionary.Add throws if this session already has a handler.
-        _onErrorHandlers.Add(session, func);
+        lock (_lock) _onErrorHandlers.Add(session, func);
     }
     public void addObserver(string topic, Action<INotification> action) {
         // Add observer to session 0 (aka the no session session)
         try {
-            if (!_observers[0].ContainsKey(topic)) {
-                _observers[0].Add(topic, new List<Action<INotification>>());
+            lock (_lock) {
+                if (!_observers[0].ContainsKey(topic)) {
+                    _observers[0].Add(topic, new List<Action<INotification>>());
+                }
+                _observers[0][topic].Add(action);
             }
-            _observers[0][topic].Add(action);
         } catch (Exception e) {
             debugTrace($"caught exception in addObserver: {e.Message}");
         }
@@ -127,10 +145,12 @@ public class NotificationManager : INotificationManager {
     /// </summary>
     public void addObserver(int session, string topic, Action<INotification> action) {
         try {
-            if (!_observers[session].ContainsKey(topic)) {
-                _observers[session].Add(topic, new List<Action<INotification>>());
+            lock (_lock) {
+                if (!_observers[session].ContainsKey(topic)) {
+                    _observers[session].Add(topic, new List<Action<INotification>>());
+                }
+                _observers[session][topic].Add(action);
             }
-            _observers[session][topic].Add(action);
         } catch (Exception e) {
             debugTrace($"caught exception in addObserver: {e.Message}");
         }
@@ -142,8 +162,9 @@ public class NotificationManager : INotificationManager {
     public void postOnError(INotification? notification = null) {
 
         Task.Factory.StartNew(() => {
-            // Post to all sessions
-            foreach (var entry in _onErrorHandlers) {
+            // Post to all sessions. The lock is held while a thread is suspended, so no thread is
+            // ever left suspended inside it.
+            lock (_lock) foreach (var entry in _onErrorHandlers) {
                 var func = entry.Value;
                 // A null notification is replaced once, and that same object is handed to every
                 // handler.
@@ -177,7 +198,7 @@ public class NotificationManager : INotificationManager {
 
     public void post(string topic, INotification? notification = null) {
         // Waiters are released before the ON_ERROR check, so even a rejected post wakes them.
-        checkWaiting(topic);
+        lock (_lock) checkWaiting(topic);
 
         if (_debugCallback != null) {
             _debugCallback.Invoke(topic);
@@ -191,7 +212,7 @@ public class NotificationManager : INotificationManager {
 
             // Every session receives the post, global and per-session alike, so observers from
             // different sessions all see it.
-            foreach (var session in _observers.Keys) {
+            lock (_lock) foreach (var session in _observers.Keys) {
                 // TryGetValue sets lstObservers to null on a miss, which keeps an earlier
                 // session's list from being reused.
                 _observers[session].TryGetValue(topic, out lstObservers);
@@ -240,12 +261,14 @@ public class NotificationManager : INotificationManager {
     public int startSession() {
         // Start a notification session bound to the current thread
         // Return the new session id
-        _nextSessionId++;
-        _observers[_nextSessionId] = new Dictionary<string, List<Action<INotification>>>();
-        // The session is bound to whichever thread starts it, and that thread is what postOnError
-        // suspends.
-        _sessions[_nextSessionId] = Thread.CurrentThread;
-        return _nextSessionId;
+        lock (_lock) {
+            _nextSessionId++;
+            _observers[_nextSessionId] = new Dictionary<string, List<Action<INotification>>>();
+            // The session is bound to whichever thread starts it, and that thread is what postOnError
+            // suspends.
+            _sessions[_nextSessionId] = Thread.CurrentThread;
+            return _nextSessionId;
+        }
     }
 
     /// <summary>
@@ -254,10 +277,12 @@ public class NotificationManager : INotificationManager {
     /// </summary>
     public void endSession(int sessionId) {
         try {
-            _observers.Remove(sessionId);
-            _sessions.Remove(sessionId);
-            _onErrorHandlers.Remove(sessionId);
-            releaseWaiting(sessionId);
+            lock (_lock) {
+                _observers.Remove(sessionId);
+                _sessions.Remove(sessionId);
+                _onErrorHandlers.Remove(sessionId);
+                releaseWaiting(sessionId);
+            }
         } catch (Exception) {
             // nothing to do .. just means that the session we wanted to clear was not there...
         }

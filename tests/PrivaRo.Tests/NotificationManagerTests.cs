@@ -68,6 +68,14 @@ public class NotificationManagerTests {
         manager.post("test.wait");
         Assert.True(waiter.Join(Timeout));
 
+        // One thread keeps waiting on a topic while this one keeps posting it.
+        var busy = true;
+        var waits = new Thread(() => { while (busy) manager.waitFor("test.busy", 0); }) { IsBackground = true };
+        waits.Start();
+        for (int i = 0; i < 25; i++) { Thread.Sleep(20); manager.post("test.busy"); }
+        busy = false;
+        Assert.True(waits.Join(Timeout));
+
         var clock = Stopwatch.StartNew();
         manager.waitFor(manager.startSession(), "test.never", 200);
         Assert.True(clock.ElapsedMilliseconds >= 150);
