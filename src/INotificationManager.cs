@@ -2,6 +2,7 @@ namespace PrivaRo;
 
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 // Provides support for sessions and waiting for topices and sessions
 public interface INotificationManager {
@@ -16,11 +17,11 @@ public interface INotificationManager {
     void registerOnErrorHandler(int session, Func<INotification,bool> func);
     void post(string topic, INotification? notification = null);
     void postOnError(INotification? notification = null);
-    void waitFor(string topic, int timeoutInMilliseconds = -1);
+    void waitFor(string topic, int timeoutInMilliseconds = Timeout.Infinite);
     /// <summary>
     /// With a timeout, returning does not mean the topic was posted.
     /// </summary>
-    void waitFor(int session, string topic, int timeoutInMilliseconds = -1);
+    void waitFor(int session, string topic, int timeoutInMilliseconds = Timeout.Infinite);
     /// <summary>
     /// Returns a new id, bound to the calling thread.
     /// </summary>

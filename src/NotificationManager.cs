@@ -54,7 +54,7 @@ public class NotificationManager : INotificationManager {
     /// Only one post of the topic releases this waiter; with a timeout the call returns silently
     /// whether or not it was posted.
     /// </summary>
-    public void waitFor(string topic, int timeoutInMilliseconds = -1) {
+    public void waitFor(string topic, int timeoutInMilliseconds = Timeout.Infinite) {
         List<ManualResetEventSlim> waitList;
         var e = new ManualResetEventSlim(false);
         lock (_lock) {
@@ -75,7 +75,7 @@ public class NotificationManager : INotificationManager {
     /// The event sits in both the topic list and the session list, so either a post of the topic or
     /// releaseWaiting for the session wakes it.
     /// </summary>
-    public void waitFor(int session, string topic, int timeoutInMilliseconds = -1) {
+    public void waitFor(int session, string topic, int timeoutInMilliseconds = Timeout.Infinite) {
         List<ManualResetEventSlim> waitList, sessionWaitList;
         var e = new ManualResetEventSlim(false);
         lock (_lock) {
